@@ -24,7 +24,7 @@ namespace FeylightBloom
     public sealed class Plugin : BaseUnityPlugin
     {
         /// <summary>
-        /// Serves as both the plugin GUID and the Harmony id, so UnpatchSelf removes only the
+        /// Serves as both the plugin GUID and the Harmony id, so UnpatchAll(Id) removes only the
         /// patches made here.
         /// </summary>
         public const string Id = "teldalio.feylightbloom";
@@ -181,7 +181,7 @@ namespace FeylightBloom
         {
             // Runs the full disable teardown, then detaches the strings and removes this plugin's
             // patches.
-            OnDisable(); BloomString.DetachAll(); harmony?.UnpatchSelf();
+            OnDisable(); BloomString.DetachAll(); harmony?.UnpatchAll(Id);
             if (panel != null) Destroy(panel);
             // Clears the static only if it still points at this instance.
             if (Instance == this) Instance = null;
