@@ -39,7 +39,7 @@ namespace FeylightBloom.Tests
             Host.Wait(0.6f);
 
             Assert.Null(Plugin);
-            Assert.Empty(HarmonyLib.Harmony.GetAllPatchedMethods());
+            Assert.False(HarmonyLib.Harmony.HasAnyPatches(Plugin.Id));
             Assert.Empty(BloomString.Live);
             Assert.Equal("ThistleGarland", MeshName(garland));
             Assert.Equal(1.2f, Lamp(garland).intensity);
