@@ -206,7 +206,6 @@ namespace UnityEngine
         public Quaternion localRotation { get; set; } = Quaternion.identity;
         public Vector3 localScale { get; set; } = Vector3.one;
         public Transform parent { get; private set; }
-        public int childCount => children.Count;
 
         public Vector3 position
         {
@@ -228,8 +227,6 @@ namespace UnityEngine
             }
         }
         public Matrix4x4 worldToLocalMatrix => localToWorldMatrix.inverse;
-
-        public Transform GetChild(int index) { return children[index]; }
 
         public void SetParent(Transform value, bool worldPositionStays)
         {

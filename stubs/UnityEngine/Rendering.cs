@@ -112,18 +112,15 @@ namespace UnityEngine
         /// A property is there once a value of it has been set.
         /// </summary>
         public bool HasProperty(int id) { return colors.ContainsKey(id) || floats.ContainsKey(id) || textures.ContainsKey(id); }
-        public bool HasProperty(string name) { return HasProperty(Shader.PropertyToID(name)); }
         public void SetColor(int id, Color value) { colors[id] = value; }
         public void SetColor(string name, Color value) { SetColor(Shader.PropertyToID(name), value); }
         public Color GetColor(int id) { return colors.TryGetValue(id, out var value) ? value : new Color(0f, 0f, 0f, 0f); }
         public Color GetColor(string name) { return GetColor(Shader.PropertyToID(name)); }
         public void SetFloat(string name, float value) { floats[Shader.PropertyToID(name)] = value; }
-        public float GetFloat(string name) { return floats.TryGetValue(Shader.PropertyToID(name), out var value) ? value : 0f; }
         public void SetTexture(string name, Texture value) { textures[Shader.PropertyToID(name)] = value; }
         public Texture GetTexture(string name) { return textures.TryGetValue(Shader.PropertyToID(name), out var value) ? value : null; }
         public void EnableKeyword(string keyword) { keywords.Add(keyword); }
         public void DisableKeyword(string keyword) { keywords.Remove(keyword); }
-        public bool IsKeywordEnabled(string keyword) { return keywords.Contains(keyword); }
     }
 
     public sealed class MaterialPropertyBlock
@@ -131,7 +128,6 @@ namespace UnityEngine
         internal readonly Dictionary<int, Color> colors = new Dictionary<int, Color>();
 
         public bool isEmpty => colors.Count == 0;
-        public void Clear() { colors.Clear(); }
         public bool HasColor(int id) { return colors.ContainsKey(id); }
         public Color GetColor(int id) { return colors.TryGetValue(id, out var value) ? value : new Color(0f, 0f, 0f, 0f); }
         public void SetColor(int id, Color value) { colors[id] = value; }
