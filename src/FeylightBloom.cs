@@ -44,8 +44,8 @@ namespace FeylightBloom
             new Dictionary<string, Terminal.ConsoleCommand>();
         Harmony harmony;
         /// <summary>
-        /// Set only as the last step of Awake. OnEnable, Update and OnDisable check it, so an Awake
-        /// that returned early leaves them inert.
+        /// Set only as the last step of Awake. Start, OnEnable, Update and OnDisable check it, so an
+        /// Awake that returned early leaves them inert.
         /// </summary>
         bool initialized;
         Panel panel;
@@ -88,7 +88,7 @@ namespace FeylightBloom
         /// Start and OnEnable can both run these. Repeats add nothing, because RegisterCommands
         /// skips names already present and Attach skips pieces that already carry a BloomString.
         /// </summary>
-        void Start() { RegisterCommands(); ScanExisting(); }
+        void Start() { if (initialized) { RegisterCommands(); ScanExisting(); } }
         void OnEnable() { if (initialized) { RegisterCommands(); ScanExisting(); } }
         /// <summary>
         /// Catches garlands that woke before the ZNetView patch existed; Attach filters out every

@@ -24,7 +24,7 @@ namespace FeylightBloom
         void Awake ()
         {
             // With a Null graphics device nothing is bound or patched, and initialized stays
-            // false, so Update, OnEnable and OnDisable do nothing.
+            // false, so Start, Update, OnEnable and OnDisable do nothing.
             if ( SystemInfo.graphicsDeviceType == GraphicsDeviceType.Null ) return;
             Instance = this;
             Active = Config.Bind ("Visuals", "Enabled", true, "Client-local fey lighting. False is exact vanilla; no world data is changed.");
@@ -40,6 +40,7 @@ namespace FeylightBloom
         }
         void Start ()
         {
+            if ( !initialized ) return;
             RegisterCommands ();
             ScanExisting ();
         }
