@@ -279,32 +279,32 @@ namespace FeylightBloom
                 new Vector3(-.075f,-.070f,.060f), new Vector3(.075f,-.070f,.060f), new Vector3(.075f,.070f,.060f), new Vector3(-.075f,.070f,.060f),
             };
             // Twelve triangles over the eight cage corners, two per box face.
-            int[] quads = new int[]
+            int[] box = new int[]
             {
                 0,2,1, 0,3,2, 4,5,6, 4,6,7, 0,1,5, 0,5,4, 3,7,6, 3,6,2, 0,4,7, 0,7,3, 1,2,6, 1,6,5
             };
             for (int emitter = 0; emitter < 12; emitter++)
             {
-                Quaternion base_ = Quaternion.Euler(0f, 180f + YawOffsets[emitter], 0f);
+                Quaternion rotation = Quaternion.Euler(0f, 180f + YawOffsets[emitter], 0f);
                 SubMeshDescriptor s = bulbs.Mesh.GetSubMesh(emitter + 1);
-                var endpoints = new HashSet<int>();
+                var affected = new HashSet<int>();
                 Vector3 stem = Vector3.zero;
                 // The stem point is the average of the distinct vertices in this bulb's submesh.
                 // Exactly fourteen are required, otherwise Build throws.
                 for (int i = s.indexStart; i < s.indexStart + s.indexCount; i++)
-                    if (endpoints.Add(branch.ix[i]))
+                    if (affected.Add(branch.ix[i]))
                         stem += branch.p[branch.ix[i]];
-                Require(endpoints.Count == 14, "Bulb layout changed");
-                stem /= endpoints.Count;
+                Require(affected.Count == 14, "Bulb layout changed");
+                stem /= affected.Count;
                 int baseVertex = p.Count;
                 for (int i = 0; i < lantern.p.Length; i++)
                 {
                     // Each lantern vertex is centred on the bounds centre, rotated by this
                     // emitter's yaw, scaled and moved to the stem. Tangents are rotated but keep
                     // their w sign.
-                    p.Add(stem + base_ * (lantern.p[i] - nativeLantern.bounds.center) * scale);
-                    n.Add(base_ * lantern.n[i]);
-                    Vector3 local = base_ * (Vector3)lantern.t[i];
+                    p.Add(stem + rotation * (lantern.p[i] - nativeLantern.bounds.center) * scale);
+                    n.Add(rotation * lantern.n[i]);
+                    Vector3 local = rotation * (Vector3)lantern.t[i];
                     t.Add(new Vector4(local.x, local.y, local.z, lantern.t[i].w));
                     uv.Add(lantern.uv[i]);
                 }
@@ -315,12 +315,12 @@ namespace FeylightBloom
                 baseVertex = p.Count;
                 foreach (Vector3 corner in cage)
                 {
-                    p.Add(stem + base_ * corner * scale);
-                    n.Add((base_ * corner).normalized);
+                    p.Add(stem + rotation * corner * scale);
+                    n.Add((rotation * corner).normalized);
                     t.Add(new Vector4(1f, 0f, 0f, 1f));
                     uv.Add(Vector2.zero);
                 }
-                foreach (int q in quads)
+                foreach (int q in box)
                     groups[2 + emitter].Add(baseVertex + q);
             }
             // The whole variant merges the twelve core groups into one submesh, so a single
