@@ -137,8 +137,8 @@ namespace FeylightBloom
             // Prefers /fey and falls back to /feylightbloom, but only when the registry entry is
             // the very instance created here. For example, if "fey" was taken and "feylightbloom"
             // was free, the result is "/feylightbloom"; if both were taken, it is "".
-            ChatCommand = owned.ContainsKey("fey") && existing.TryGetValue("fey", out var exact) && exact == owned["fey"]
-                ? "/fey" : owned.ContainsKey("feylightbloom") && existing.TryGetValue("feylightbloom", out var long_) && long_ == owned["feylightbloom"] ? "/feylightbloom" : "";
+            ChatCommand = owned.ContainsKey("fey") && existing.TryGetValue("fey", out var feyCommand) && feyCommand == owned["fey"]
+                ? "/fey" : owned.ContainsKey("feylightbloom") && existing.TryGetValue("feylightbloom", out var fullCommand) && fullCommand == owned["feylightbloom"] ? "/feylightbloom" : "";
             Logger.LogInfo(ChatCommand.Length > 0 ? "Controls: " + ChatCommand + "; registered commands are never replaced." : "Both command names are occupied; controls unavailable, config remains usable.");
         }
         void UnregisterCommands()
