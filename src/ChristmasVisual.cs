@@ -16,10 +16,10 @@ namespace FeylightBloom
     internal sealed class ChristmasVisual
     {
         /// <summary>
-        /// Trim is the first glass submesh index, the split mesh has Split+1 submeshes, and Count
+        /// Glass is the first glass submesh index, the split mesh has Split+1 submeshes, and Count
         /// is the number of bulbs the native mesh must supply.
         /// </summary>
-        private const int Trim = 5, Split = 16, Count = 12;
+        private const int Glass = 5, Split = 16, Count = 12;
         private static readonly int Emission = Shader.PropertyToID("_EmissionColor");
         /// <summary>
         /// Bulb i takes Palette[i % 4], and the whole mesh merges bulbs by that same index into its
@@ -94,11 +94,11 @@ namespace FeylightBloom
         {
             // An unrecognised mesh throws here, and the constructor turns that into a warning.
             var bulb=BulbMesh.Get(source)??throw new InvalidOperationException("Unsupported garland mesh");var native=TurnipVisual.Read(bulb.Mesh);
-            var b=new Builder(native);var sub=bulb.Mesh.GetSubMesh(0);for(int i=sub.indexStart;i<sub.indexStart+sub.indexCount;i++)b.Groups[0].Add((int)native.ix[i]);
+            var b=new Builder(native);var sub=bulb.Mesh.GetSubMesh(0);for(int i=sub.indexStart;i<sub.indexStart+sub.indexCount;i++)b.Groups[0].Add(native.ix[i]);
             // Each bulb centre is the mean of its 14 unique vertices. Any other count, or centres
             // not increasing along x by at least .01, aborts the build.
-            var center=new Vector3[Count];for(int k=0;k<Count;k++){sub=bulb.Mesh.GetSubMesh(k+1);var unique=new HashSet<int>();for(int i=sub.indexStart;i<sub.indexStart+sub.indexCount;i++)if(unique.Add((int)native.ix[i]))center[k]+=native.p[(int)native.ix[i]];if(unique.Count!=14)throw new InvalidOperationException("Unsupported bulb positions");center[k]/=unique.Count;if(k>0&&center[k].x-center[k-1].x<.01f)throw new InvalidOperationException("Unsupported cord direction");
-                b.Jewel(4,center[k]+Vector3.up*.063f,.035f,.030f,.004f,-.022f,1.2f,6); b.Jewel(5+k,center[k],.030f,.047f,-.016f,-.111f,1.6f,6);
+            var center=new Vector3[Count];for(int k=0;k<Count;k++){sub=bulb.Mesh.GetSubMesh(k+1);var unique=new HashSet<int>();for(int i=sub.indexStart;i<sub.indexStart+sub.indexCount;i++)if(unique.Add(native.ix[i]))center[k]+=native.p[native.ix[i]];if(unique.Count!=14)throw new InvalidOperationException("Unsupported bulb positions");center[k]/=unique.Count;if(k>0&&center[k].x-center[k-1].x<.01f)throw new InvalidOperationException("Unsupported cord direction");
+                b.Jewel(4,center[k]+Vector3.up*.063f,.035f,.030f,.004f,-.022f,1.2f,6); b.Jewel(Glass+k,center[k],.030f,.047f,-.016f,-.111f,1.6f,6);
             }
             // The fixed seed makes every build identical, but draws are consumed in loop order, so
             // reordering any step reshuffles the whole layout.
@@ -107,7 +107,7 @@ namespace FeylightBloom
             {float x=Mathf.Lerp(-1.93f,1.93f,(c+.5f)/Cols),width=Mathf.Lerp(.43f,1,Mathf.Clamp01((1.98f-Mathf.Abs(x))*4.5f));Vector3 trunk=CordAt(x);
              // Three twigs per column are rotated round the cord by ph in the y-z plane. When
              // (c+r)%4 is 0 the twig leans toward -x, otherwise toward +x.
-             for(int r=0;r<Rows;r++){float ph=c*.86f+r*2.09f;Vector3 outward=new Vector3(0,Mathf.Cos(ph),Mathf.Sin(ph)),across=new Vector3(0,-outward.z,outward.y);int arrange=(c+r)%4==0?-1:1;Vector3 along=new Vector3(arrange*(.10f+.10f*(float)rng.NextDouble())*width,0,0);along.y=.34f*x*along.x;along+=outward*(.12f+.088f*(float)rng.NextDouble())*width;Vector3 tuftBase=trunk+outward*.027f*width,tip=tuftBase+along;Vector3 along2=along.normalized,across2=Vector3.Cross(across,along2).normalized;
+             for(int r=0;r<Rows;r++){float ph=c*.86f+r*2.09f;Vector3 outward=new Vector3(0,Mathf.Cos(ph),Mathf.Sin(ph)),across=new Vector3(0,-outward.z,outward.y);int lean=(c+r)%4==0?-1:1;Vector3 along=new Vector3(lean*(.10f+.10f*(float)rng.NextDouble())*width,0,0);along.y=.34f*x*along.x;along+=outward*(.12f+.088f*(float)rng.NextDouble())*width;Vector3 tuftBase=trunk+outward*.027f*width,tip=tuftBase+along;Vector3 along2=along.normalized,across2=Vector3.Cross(across,along2).normalized;
               b.Face(1,tuftBase-across*.0042f,tuftBase+across*.0042f,tip,true);b.Face(1,tuftBase-across2*.0042f,tuftBase+across2*.0042f,tip,true);
               // Eight needle pairs sit at .13 to .844 along the twig, with the +1 side .034
               // further out. Needle length falls from about .128 to .081 with height, jittered by
@@ -121,11 +121,11 @@ namespace FeylightBloom
             }
             // Groups 0 to 4 are kept, and bulb i is merged into submesh 5+i%4. Both meshes share
             // the builder's vertices and differ only in grouping.
-            var ind=new List<int>[9];for(int i=0;i<ind.Length;i++)ind[i]=i<5?b.Groups[i]:new List<int>();for(int i=0;i<Count;i++)ind[5+i%4].AddRange(b.Groups[5+i]);
-            var g=new Geometry{Along=bulb.Along,WholeMaterials=Materials(cord,ind.Length),IndividualMaterials=Materials(cord,b.Groups.Length)};
+            var wholeGroups=new List<int>[Glass+4];for(int i=0;i<wholeGroups.Length;i++)wholeGroups[i]=i<Glass?b.Groups[i]:new List<int>();for(int i=0;i<Count;i++)wholeGroups[Glass+i%4].AddRange(b.Groups[Glass+i]);
+            var g=new Geometry{Along=bulb.Along,WholeMaterials=Materials(cord,wholeGroups.Length),IndividualMaterials=Materials(cord,b.Groups.Length)};
             // If the split mesh fails, the whole mesh is destroyed so no mesh from a failed build
             // remains.
-            try{g.Whole=b.Make("FeylightBloom_Yule_Whole",ind);g.Individual=b.Make("FeylightBloom_Yule_Split",b.Groups);return g;}catch{if(g.Whole!=null)UnityEngine.Object.Destroy(g.Whole);throw;}
+            try{g.Whole=b.Make("FeylightBloom_Yule_Whole",wholeGroups);g.Individual=b.Make("FeylightBloom_Yule_Split",b.Groups);return g;}catch{if(g.Whole!=null)UnityEngine.Object.Destroy(g.Whole);throw;}
         }
         /// <summary>
         /// Slot 0 keeps the garland's cord material. Capping i-1 at 4 sends slot 3 to Elderberries
@@ -156,15 +156,15 @@ namespace FeylightBloom
         }
         public float Animate(float time,float phase,int mode,float glow)
         {
-            if(!Active)return 1;float wattage=0;int count=individual?Count:4;
+            if(!Active)return 1;float activity=0;int count=individual?Count:4;
             // Split mode samples at each bulb's Along from the first renderer's geometry, and
             // whole mode samples at 0. For example, glow 1 with amount .5 gives .475 of the
             // palette colour.
-            for(int i=0;i<count;i++){float amount=BloomMath.Sample(mode,time,phase,individual?geometries[0].Along[i]:0);wattage+=amount;var block=glowBlocks[i];block.SetColor(Emission,Palette[i%Palette.Length]*(.95f*glow*amount));}
-            // Block i goes to submesh Trim+i, the glass of bulb i or colour group i. Hidden
+            for(int i=0;i<count;i++){float amount=BloomMath.Sample(mode,time,phase,individual?geometries[0].Along[i]:0);activity+=amount;var block=glowBlocks[i];block.SetColor(Emission,Palette[i%Palette.Length]*(.95f*glow*amount));}
+            // Block i goes to submesh Glass+i, the glass of bulb i or colour group i. Hidden
             // renderers are skipped but still count toward the returned mean.
-            for(int c=0;c<4;c++){var r=renderers[c];if(r==null||!r.enabled||!r.gameObject.activeInHierarchy)continue;for(int i=0;i<count;i++)r.SetPropertyBlock(glowBlocks[i],Trim+i);}
-            return wattage/count;
+            for(int c=0;c<4;c++){var r=renderers[c];if(r==null||!r.enabled||!r.gameObject.activeInHierarchy)continue;for(int i=0;i<count;i++)r.SetPropertyBlock(glowBlocks[i],Glass+i);}
+            return activity/count;
         }
         public void Unbind()
         {
@@ -174,7 +174,7 @@ namespace FeylightBloom
                 if(renderers[c]==null||filters[c]==null)continue;
                 // Clears submeshes 1 to 16 in split mode or 1 to 8 in whole mode, then restores
                 // the originals. An empty saved block is replaced by null.
-                for(int i=1;i<(individual?Split+1:Trim+4);i++)renderers[c].SetPropertyBlock(null,i);
+                for(int i=1;i<(individual?Split+1:Glass+4);i++)renderers[c].SetPropertyBlock(null,i);
                 filters[c].sharedMesh=originalMeshes[c];renderers[c].sharedMaterials=originalMaterials[c];renderers[c].SetPropertyBlock(originalSlots[c].isEmpty?null:originalSlots[c],0);
             }
             Active=false;
