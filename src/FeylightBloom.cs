@@ -94,7 +94,7 @@ namespace FeylightBloom
         /// Catches garlands that woke before the ZNetView patch existed; Attach filters out every
         /// other piece.
         /// </summary>
-        void ScanExisting() { foreach (var value in FindObjectsByType<Piece>(FindObjectsSortMode.None)) Attach(value); }
+        void ScanExisting() { foreach (var piece in FindObjectsByType<Piece>(FindObjectsSortMode.None)) Attach(piece); }
 
         /// <summary>
         /// This overload passes null for christmas, which leaves the Christmas setting unchanged.
@@ -118,7 +118,7 @@ namespace FeylightBloom
             Reach.Value = BloomMath.Clamp(range, 1f, 8f); Mode.Value = Mathf.Clamp(mode, 0, 4);
             Config.Save();
             // The null test skips strings whose Unity objects have already been destroyed.
-            foreach (var value in BloomString.Live) if (value != null) value.Refresh();
+            foreach (var bloomString in BloomString.Live) if (bloomString != null) bloomString.Refresh();
             nextSelection = 0f;
         }
         public void RegisterCommands()
@@ -146,7 +146,7 @@ namespace FeylightBloom
             var existing = (Dictionary<string, Terminal.ConsoleCommand>)AccessTools.Field(typeof(Terminal), "commands").GetValue(null);
             // The reference comparison leaves alone any command that someone else registered under
             // the same name.
-            foreach (var value in owned) if (existing.TryGetValue(value.Key, out var found) && found == value.Value) existing.Remove(value.Key);
+            foreach (var entry in owned) if (existing.TryGetValue(entry.Key, out var found) && found == entry.Value) existing.Remove(entry.Key);
             owned.Clear();
         }
 
